@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using Selletec.ErpLink.Common.Extensions.Linq;
 
 namespace Selletec.ErpLink.NavisionSoap
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Web;
-using Selletec.ErpLink.Common.Extensions.Serialization;
 
 namespace Selletec.ErpLink.NavisionSoap
 {
