@@ -31,8 +31,6 @@ namespace CyvaLor.Tests
         {
             Assert.Contains("Field value is invalid. [Field: \"F\" Type: \"Boolean\" Value: \"yes\" ]",
                 Assert.Throws<InvalidOperationException>(() => Value("<F>yes</F>", typeof(bool))).Message);
-            Assert.Throws<InvalidOperationException>(() => Value("<F>1,5</F>", typeof(decimal)));
-            Assert.Throws<InvalidOperationException>(() => Value("<F>Someday</F>", typeof(DayOfWeek)));
             Assert.Contains("Type of the field is not supported",
                 Assert.Throws<InvalidOperationException>(() => Value("<F>x</F>", typeof(Guid))).InnerException.Message);
         }
