@@ -87,6 +87,14 @@ namespace StandIns
             return Store(stored);
         }
 
+        /// <summary>
+        /// The names of the fields of a complex type, in their order.
+        /// </summary>
+        public List<string> FieldNames(string type)
+        {
+            return Types[type].Select(field => field.Split(':')[0]).ToList();
+        }
+
         #endregion
 
         #region Private Methods
@@ -114,7 +122,7 @@ namespace StandIns
 
         private void Sort(XElement element)
         {
-            List<string> fields = Types[element.Name.LocalName].Select(field => field.Split(':')[0]).ToList();
+            List<string> fields = FieldNames(element.Name.LocalName);
             List<XElement> sorted = element.Elements().OrderBy(field => fields.IndexOf(field.Name.LocalName)).ToList();
             element.ReplaceNodes(sorted);
             sorted.Elements().Where(line => Types.ContainsKey(line.Name.LocalName)).ToList().ForEach(Sort);

@@ -124,7 +124,6 @@ namespace StandIns
         private XElement Describe(NavPage page)
         {
             XNamespace tns = page.Namespace;
-            string[] fields = page.Types[page.Name].Select(field => field.Split(':')[0]).ToArray();
 
             var schema = new XElement(Xsd + "schema", new XAttribute("elementFormDefault", "qualified"), new XAttribute("targetNamespace", tns),
                 page.Types.Select(type => new XElement(Xsd + "complexType", new XAttribute("name", type.Key),
@@ -132,7 +131,7 @@ namespace StandIns
                 page.Types.Keys.Select(type => new XElement(Xsd + "complexType", new XAttribute("name", type + "_List"),
                     Sequence(Element(type + ":" + type, 1, "unbounded")))),
                 page.Enums.Select(type => SimpleType(type.Key, type.Value)),
-                SimpleType(page.Name + "_Fields", fields),
+                SimpleType(page.Name + "_Fields", page.FieldNames(page.Name)),
                 new XElement(Xsd + "complexType", new XAttribute("name", page.Name + "_Filter"),
                     Sequence(Element("Field:" + page.Name + "_Fields", 1, "1"), Element("Criteria", 1, "1"))),
                 Wrapper("Read", Element("No", 1, "1")),
