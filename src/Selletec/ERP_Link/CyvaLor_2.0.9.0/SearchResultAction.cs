@@ -1,6 +1,3 @@
-using Selletec.ErpLink.Common;
-
-
 namespace Selletec.ErpLink.NavisionSoap
 {
     internal enum SearchResultAction
