@@ -58,7 +58,7 @@ namespace Selletec.ErpLink.NavisionSoap
                 throw new ArgumentNullException("element");
             }
 
-            var field = new Field
+            return new Field
             {
                 Name = element.Name,
                 ArrayIndex = element.HasAttribute(INDEX_ATTRIBUTE) ? XmlHelper.GetIntAttribute(element, INDEX_ATTRIBUTE) : (int?)null,
@@ -67,7 +67,6 @@ namespace Selletec.ErpLink.NavisionSoap
                 Value = element.InnerText,
                 IsDate = XmlHelper.GetBoolAttribute(element, DATE_ATTRIBUTE, true)
             };
-            return field;
         }
 
         private static List<Field> ParseItems(XmlElement element)

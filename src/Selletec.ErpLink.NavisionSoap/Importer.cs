@@ -111,7 +111,7 @@ namespace Selletec.ErpLink.NavisionSoap
 			object resultSet = _service.InvokeMethod(entity, parameters.MethodName, parameters.GetArguments(_variables, _service));
 			_log.InfoFormat("Result: {0}", parameters.WriteToLog ? GetObjectForLog(resultSet) : (resultSet != null).ToString());
 
-			resultSet = PrepareSearchResult(resultSet, parameters.ResultAction);;
+			resultSet = PrepareSearchResult(resultSet, parameters.ResultAction);
 			CheckSearchResult(resultSet, parameters.ExpectedType);
 
 			return resultSet;
@@ -185,7 +185,7 @@ namespace Selletec.ErpLink.NavisionSoap
 
 		private void StoreArrayItemFields(object obj, Field field, int index)
 		{
-			Type arrayItemType = GetArrayItemType(obj, field);
+			GetArrayItemType(obj, field);
 			object[] array = (object[])_service.GetPropertyValue(obj, field.Name) ?? new object[] { };
 
 			if (index >= array.Length)

@@ -83,10 +83,8 @@ namespace Selletec.ErpLink.NavisionSoap
         {
             var type = (TypeCode)Enum.Parse(typeof(TypeCode), XmlHelper.GetAttribute(element, FIELD_TYPE_ATTRIBUTE, TypeCode.String.ToString()));
 
-            var value = ParseObject(service, type, element) ??
-                        Field.ParseValue(type, element.InnerText);
-
-            return value;
+            return ParseObject(service, type, element) ??
+                   Field.ParseValue(type, element.InnerText);
         }
 
         private static object ParseObject(ServiceWrapper service, TypeCode typeCode, XmlElement element)
